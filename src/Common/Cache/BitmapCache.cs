@@ -1,0 +1,43 @@
+using System;
+using System.Drawing;
+
+namespace Rendario.Common.Cache
+{
+    public class BitmapCache : MemoryLimitedCache<Bitmap>
+    {
+        /// <summary>
+        /// 100 MiB, that is 100 × 1024 × 1024 bytes.
+        /// </summary>
+        public const long DefaultMaximumCacheSize = 104857600;
+        private const long ImageMemoryOverhead = 1024;
+
+        public BitmapCache()
+            : this(DefaultMaximumCacheSize)
+        {
+        }
+
+        public BitmapCache(long maximumCacheSize)
+            : base(maximumCacheSize)
+        {
+        }
+
+        #region MemoryLimitedCache<Bitmap> Members
+
+        protected override long SizeOf(Bitmap item)
+        {
+            // Null items count as the fixed overhead only.
+            if (item == null)
+            {
+                return ImageMemoryOverhead;
+            }
+
+            // Example: 24 bits per pixel at 1000 × 500 gives 3 × 1000 × 500 + 1024 = 1,501,024
+            // bytes. Row padding is not counted.
+            Int64 memSize = (Image.GetPixelFormatSize(item.PixelFormat) / 8) * item.Width * item.Height + ImageMemoryOverhead;
+
+            return memSize;
+        }
+
+        #endregion
+    }
+}
