@@ -265,7 +265,8 @@ namespace Rendario.Common
                     break;
 
                 case System.Drawing.Imaging.PixelFormat.Format24bppRgb:
-                    result = PixelFormats.Rgb24;
+                    // Format24bppRgb stores bytes as B, G, R, which is the Bgr24 layout.
+                    result = PixelFormats.Bgr24;
                     break;
 
                 case System.Drawing.Imaging.PixelFormat.Format32bppArgb:
@@ -282,9 +283,9 @@ namespace Rendario.Common
 
         private static BitmapEncoder GetBitmapEncoder(string extension)
         {
-            // Applying GetExtension to an extension returns it unchanged. The match is
-            // case-sensitive, so ".PNG" throws.
-            switch (Path.GetExtension(extension))
+            // Applying GetExtension to an extension returns it unchanged. The match ignores case,
+            // so ".PNG" selects the PNG encoder.
+            switch (Path.GetExtension(extension).ToLowerInvariant())
             {
                 case ".gif":
                     return new GifBitmapEncoder();
