@@ -270,14 +270,13 @@ namespace Rendario.Common.Cache
                     return default(T);
 
                 // Mark phase: an entry qualifies when only the cache holds it (count 1), it was
-                // not accessed since the threshold, and the callback accepts it. The callback runs
-                // under the cache lock and is reached for every free, old entry, so it must not be
-                // null then.
+                // not accessed since the threshold, and the callback, when given, accepts it. The
+                // callback runs under the cache lock.
                 foreach (KeyValuePair<string, CacheEntry> pair in cache)
                 {
                     if (pair.Value.IsFree() &&
                         (pair.Value.LastAccessed < protectThreshold) &&
-                        isItemSuitable(pair.Value.Item))
+                        (isItemSuitable == null || isItemSuitable(pair.Value.Item)))
                         pair.Value.Mark();
                     else
                         pair.Value.Unmark();
