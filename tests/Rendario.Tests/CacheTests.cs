@@ -46,6 +46,11 @@ namespace Rendario.Tests
             {
                 Assert.False(cache.Add("large", large));
             }
+            // 1 bit per pixel counts 200 × 100 / 8 + 1024 bytes, more than the budget.
+            using (Bitmap monochrome = new Bitmap(200, 100, PixelFormat.Format1bppIndexed))
+            {
+                Assert.False(cache.Add("monochrome", monochrome));
+            }
 
             Assert.True(cache.IsCached("a"));
             Assert.Equal(ItemSize, cache.CurrentCacheSize);
@@ -99,7 +104,8 @@ namespace Rendario.Tests
         public void ClearEmptiesTheCacheAndItsSize()
         {
             BitmapCache cache = new BitmapCache();
-            Add(cache, "a", Small());
+            Bitmap a = Small();
+            Add(cache, "a", a);
             Add(cache, "b", Small());
 
             cache.Clear();
@@ -107,6 +113,7 @@ namespace Rendario.Tests
             Assert.Empty(cache.Keys);
             Assert.Equal(0, cache.CurrentCacheSize);
             Assert.False(cache.IsCached("a"));
+            Assert.True(IsDisposed(a));
         }
 
         [Fact]

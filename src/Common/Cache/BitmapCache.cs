@@ -31,9 +31,9 @@ namespace Rendario.Common.Cache
                 return ImageMemoryOverhead;
             }
 
-            // Example: 24 bits per pixel at 1000 × 500 gives 3 × 1000 × 500 + 1024 = 1,501,024
+            // Example: 24 bits per pixel at 1000 × 500 gives 24 × 1000 × 500 / 8 + 1024 = 1,501,024
             // bytes. Row padding is not counted.
-            Int64 memSize = (Image.GetPixelFormatSize(item.PixelFormat) / 8) * item.Width * item.Height + ImageMemoryOverhead;
+            Int64 memSize = Image.GetPixelFormatSize(item.PixelFormat) * (Int64)item.Width * item.Height / 8 + ImageMemoryOverhead;
 
             return memSize;
         }

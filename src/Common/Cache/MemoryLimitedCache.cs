@@ -36,6 +36,12 @@ namespace Rendario.Common.Cache
         {
             lock (cacheSyncRoot)
             {
+                // Drops the cache's count on every entry, as Remove does, so items without
+                // outstanding References are disposed.
+                foreach (CacheEntry entry in cache.Values)
+                {
+                    entry.Dispose();
+                }
                 cache.Clear();
                 // The size is reset together with the dictionary so that CurrentCacheSize keeps
                 // matching the entries present.
