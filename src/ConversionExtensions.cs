@@ -13,7 +13,7 @@ namespace Rendario
         public static System.Drawing.PointF ToPointF(this Rendario.Common.gen.CoordinateFloat value)
         {
             Rendario.Common.gen.ICoordinateFloat coordinate = value;
-            return new PointF((float)coordinate.x, (float)coordinate.y);
+            return new PointF(coordinate.x, coordinate.y);
         }
         public static System.Windows.Rect ToWindowsRect(this RectangleF value)
         {
@@ -29,7 +29,7 @@ namespace Rendario
         public static System.Drawing.RectangleF ToRectangleF(this Rendario.Common.gen.IRectangleFloat value)
         {
             // Converts edges to size, for example left 10 and right 25 give a width of 15.
-            return new System.Drawing.RectangleF((float)value.left, (float)value.top, (float)(value.right - value.left), (float)(value.bottom - value.top));
+            return new System.Drawing.RectangleF(value.left, value.top, value.right - value.left, value.bottom - value.top);
         }
         public static System.Windows.Point ToWindowsPoint(this PointF value)
         {

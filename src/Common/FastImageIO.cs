@@ -53,7 +53,7 @@ namespace Rendario.Common
                 }
 
                 // Calculate Stride
-                int stride = width * (int)(source.Format.BitsPerPixel / 8);
+                int stride = width * (source.Format.BitsPerPixel / 8);
 
                 // Create DrawingBitmap
                 Bitmap result = CreateTargetBitmap(width, height, source.Format);

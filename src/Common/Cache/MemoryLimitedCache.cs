@@ -478,7 +478,7 @@ namespace Rendario.Common.Cache
                         return 0;
 
                     // Integer division truncates, for example 10 bytes over 3 items gives 3.
-                    return (long)(CurrentCacheSize / cache.Count);
+                    return CurrentCacheSize / cache.Count;
                 }
             }
         }
