@@ -33,9 +33,7 @@ namespace Rendario.Common.Cache
 
             // Example: 24 bits per pixel at 1000 × 500 gives 24 × 1000 × 500 / 8 + 1024 = 1,501,024
             // bytes. Row padding is not counted.
-            Int64 memSize = Image.GetPixelFormatSize(item.PixelFormat) * (Int64)item.Width * item.Height / 8 + ImageMemoryOverhead;
-
-            return memSize;
+            return Image.GetPixelFormatSize(item.PixelFormat) * (Int64)item.Width * item.Height / 8 + ImageMemoryOverhead;
         }
 
         #endregion

@@ -84,10 +84,9 @@ namespace Rendario.Common.Cache
             {
                 foreach (KeyValuePair<string, CacheEntry> pair in cache)
                 {
-                    T entry = pair.Value.Item;
                     // Linear scan using T.Equals, so for types that don't override Equals only the
                     // same instance matches. The first match found is returned.
-                    if (entry.Equals(item))
+                    if (pair.Value.Item.Equals(item))
                     {
                         cacheKey = pair.Key;
                         break;
@@ -289,7 +288,7 @@ namespace Rendario.Common.Cache
                 }
 
                 // remove least recently used
-                DateTime oldest = DateTime.Now.AddMonths(1); ;
+                DateTime oldest = DateTime.Now.AddMonths(1);
                 string oldestKey = null;
                 CacheEntry oldestEntry = null;
                 // Picks the marked entry with the earliest LastAccessed. Starting a month ahead
@@ -364,9 +363,7 @@ namespace Rendario.Common.Cache
         /// </summary>
         private void EnsureCacheSpace(CacheEntry newEntry)
         {
-            long currentCacheSize = CurrentCacheSize;
-
-            if (((currentCacheSize) + newEntry.MemorySize) > MaximumCacheSize)
+            if ((CurrentCacheSize + newEntry.MemorySize) > MaximumCacheSize)
             {
                 ReleaseCacheItems(MaximumCacheSize - newEntry.MemorySize);
             }
